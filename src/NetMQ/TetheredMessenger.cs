@@ -13,7 +13,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
     public class TetheredMessenger
     {
         private const string ComputerEndPoint = "tcp://*:32020";
-        private const string InstrumentEndPoint = "tcp://169.254.153.1:2020";
+        private static readonly string InstrumentEndPoint = Environment.GetEnvironmentVariable("INSTRUMENT_ENDPOINT") ?? "tcp://169.254.153.1:2020";
 
         private const int MaxRetries = 1000;
         private int _retries;

@@ -1,0 +1,8 @@
+namespace Pegasus.Common.Contracts.BaseDefinitions
+{
+    public enum InstrumentState
+    {
+        Arm,
+        Measuring
+    }
+}
