@@ -31,7 +31,7 @@ while ((line = Console.ReadLine()) != null)
         var commandType = commandTypes.Single(type => type.GetInterfaces().Any(face => face.Name == parts[0]));
         var handleType = typeof(IHandle<>).MakeGenericType(commandType.GetInterface(parts[0]));
         var registration = container.Registrations.First(entry => handleType.IsAssignableFrom(entry.MappedToType));
-        var command = JsonSerializer.Deserialize(parts.ElementAtOrDefault(1) ?? "", commandType, ConsolePublishEndpoint.JsonOptions);
+        var command = JsonSerializer.Deserialize(parts.Length > 1 ? parts[1] : "", commandType, ConsolePublishEndpoint.JsonOptions);
         await (Task)handleType.GetMethod("Handle").Invoke(container.Resolve(registration.RegisteredType, registration.Name), new[] { command });
     }
     catch (Exception e)
