@@ -61,7 +61,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.Tests
         {
             WaitConnected();
             var connector = _engine.Container.Resolve<IConnector>();
-            EventHandler<StateChangedEventArgs> record = (sender, e) => { lock (_engine.Published) _engine.Published.Add(e); };
+            EventHandler<StateChangedEventArgs> record = (sender, e) => _engine.Publish(e);
             connector.ConnectionStateChanged += record;
             _engine.Instrument.Publish(InstrumentHeartbeat);
             // Heartbeats from another source must not keep the connection alive.

@@ -45,7 +45,7 @@ namespace Pegasus.Common.MessagingExtensions.NetMQ
     /// </summary>
     public class MessengerNetMQ
     {
-        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
+        public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {
             Converters = { new JsonStringEnumConverter() }
         };

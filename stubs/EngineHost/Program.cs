@@ -5,13 +5,13 @@
 using System;
 using System.Linq;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using NanoDropQC.Backend.Engines.InstrumentEngine;
 using NanoDropQC.Common.Contracts.InstrumentEngine;
 using Pegasus.Common.Contracts.Instrument.TransferObjects;
 using Pegasus.Common.Contracts.MeasureEngine;
+using Pegasus.Common.MessagingExtensions.NetMQ;
 using Pegasus.Common.MessagingInterfaces;
 using Unity;
 
@@ -31,7 +31,7 @@ while ((line = Console.ReadLine()) != null)
         var commandType = commandTypes.Single(type => type.GetInterfaces().Any(face => face.Name == parts[0]));
         var handleType = typeof(IHandle<>).MakeGenericType(commandType.GetInterface(parts[0]));
         var registration = container.Registrations.First(entry => handleType.IsAssignableFrom(entry.MappedToType));
-        var command = JsonSerializer.Deserialize(parts.Length > 1 ? parts[1] : "", commandType, ConsolePublishEndpoint.JsonOptions);
+        var command = JsonSerializer.Deserialize(parts.Length > 1 ? parts[1] : "", commandType, MessengerNetMQ.JsonOptions);
         await (Task)handleType.GetMethod("Handle").Invoke(container.Resolve(registration.RegisteredType, registration.Name), new[] { command });
     }
     catch (Exception e)
@@ -44,11 +44,9 @@ module.ServiceStopped();
 
 public class ConsolePublishEndpoint : IPublishEndpoint
 {
-    public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
-
     public Task Publish<T>(T message, CancellationToken cancellationToken = default) where T : class
     {
-        Console.WriteLine($"{typeof(T).Name} {JsonSerializer.Serialize(message, JsonOptions)}");
+        Console.WriteLine($"{typeof(T).Name} {JsonSerializer.Serialize(message, MessengerNetMQ.JsonOptions)}");
         return Task.CompletedTask;
     }
 }

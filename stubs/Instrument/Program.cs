@@ -3,12 +3,10 @@
 // and sends each transfer object typed on standard input as "<TypeName> <json>".
 using System;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Pegasus.Common.Contracts.Instrument.TransferObjects;
 using Pegasus.Common.MessagingExtensions.NetMQ;
 
-var jsonOptions = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
-void Print<T>(T message) => Console.WriteLine($"{typeof(T).Name} {JsonSerializer.Serialize(message, jsonOptions)}");
+void Print<T>(T message) => Console.WriteLine($"{typeof(T).Name} {JsonSerializer.Serialize(message, MessengerNetMQ.JsonOptions)}");
 
 var messenger = new MessengerNetMQ();
 messenger.Bind(Environment.GetEnvironmentVariable("INSTRUMENT_ENDPOINT") ?? "tcp://127.0.0.1:2020");
@@ -26,7 +24,7 @@ while ((line = Console.ReadLine()) != null)
     {
         var parts = line.Split(' ', 2);
         var type = typeof(HeartbeatTO).Assembly.GetType($"{typeof(HeartbeatTO).Namespace}.{parts[0]}", true);
-        messenger.Publish(JsonSerializer.Deserialize(parts.Length > 1 ? parts[1] : "", type, jsonOptions));
+        messenger.Publish(JsonSerializer.Deserialize(parts.Length > 1 ? parts[1] : "", type, MessengerNetMQ.JsonOptions));
     }
     catch (Exception e)
     {
