@@ -117,6 +117,10 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
         private static bool IsNanoDropOneUiRunning()
         {
             var processes = System.Diagnostics.Process.GetProcessesByName("NanoDropOne");
+            foreach (var process in processes)
+            {
+                process.Dispose();
+            }
 
             return processes.Length != 0;
         }

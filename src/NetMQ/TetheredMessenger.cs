@@ -90,6 +90,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
         public void Close()
         {
             _logger.LogDebug($"Explicitly close tethered messenger and dispose all unmanaged network resources underlying.");
+            StopTimer();
             if (_messengerNetMQ != null)
             {
                 try
