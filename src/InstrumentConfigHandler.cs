@@ -5,7 +5,6 @@ using NanoDropQC.Common.Contracts.InstrumentEngine;
 using Pegasus.Common.Contracts.Instrument.TransferObjects;
 using Pegasus.Common.MessagingInterfaces;
 using Pegasus.Common.Utilities;
-using InstrumentRequestTO = Pegasus.Common.Contracts.Instrument.TransferObjects.InstrumentRequestTO;
 
 namespace NanoDropQC.Backend.Engines.InstrumentEngine
 {

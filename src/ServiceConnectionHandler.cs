@@ -45,7 +45,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine
             
             // Only changes are published; the starting state is disconnected, so an initial
             // disconnected event publishes nothing.
-            if ((_currentInstrumentConnectionState != e.IsConnected))
+            if (_currentInstrumentConnectionState != e.IsConnected)
             {
                 _currentInstrumentConnectionState = e.IsConnected;
 
