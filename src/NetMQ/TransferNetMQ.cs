@@ -7,7 +7,6 @@ using Pegasus.Common.MessagingExtensions.NetMQ;
 using Pegasus.Common.MessagingInterfaces;
 using Pegasus.Common.Utilities;
 using System;
-using System.Threading;
 
 namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
 {
@@ -19,18 +18,18 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
 	{
         private readonly IPublishEndpoint _publisher;
         private readonly TetheredMessenger _tetheredMessenger;
-        private Microsoft.Extensions.Logging.ILogger _logger;
+        private ILogger _logger;
 
         public TransferNetMQ(IPublishEndpoint publisher)
         {
             _publisher = publisher;
             _tetheredMessenger = TetheredMessenger.Singleton;
-            _logger = CommonLogger.GetCurrent<NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ.TransferNetMQ>();
+            _logger = CommonLogger.GetCurrent<TransferNetMQ>();
 
             // Subscriptions are made in the constructor, so each instance adds its own handlers to
             // the shared singleton messenger.
-            _tetheredMessenger.Subscribe(new SimpleListener<InstrumentStateTO>().Bind(new Handler<InstrumentStateTO>(HandleInstrumentStateTO)));
-            _tetheredMessenger.Subscribe(new SimpleListener<InstrumentConfigTO>().Bind(new Handler<InstrumentConfigTO>(HandleInstrumentConfigTO)));
+            _tetheredMessenger.Subscribe(new SimpleListener<InstrumentStateTO>().Bind(HandleInstrumentStateTO));
+            _tetheredMessenger.Subscribe(new SimpleListener<InstrumentConfigTO>().Bind(HandleInstrumentConfigTO));
         }
 
         /// <summary>
@@ -50,7 +49,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
                 {
                     InstrumentArmStatus = InstrumentArmStatus.Up,
                     CorrelationId = Guid.Empty
-                }, new CancellationToken());
+                });
             }
             else if (instrumentStateTO.InstrumentState == InstrumentState.Measuring)
             {
@@ -59,7 +58,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
                 {
                     InstrumentArmStatus = InstrumentArmStatus.Down,
                     CorrelationId = Guid.Empty
-                }, new CancellationToken());
+                });
 
             }
         }
@@ -73,7 +72,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
             {
                 Config = instrumentConfigTO,
                 CorrelationId = CurrentId
-            }, new CancellationToken());
+            });
         }
 
         public void Forward<T>(T request) where T : class
