@@ -41,12 +41,12 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
 
         protected override void OnTetheredNetworkInterfaceLost()
         {
-            _logger.LogWarning($"The tethered network interface is lost. Try to close the current tethered messenger.");
+            _logger.LogWarning("The tethered network interface is lost. Try to close the current tethered messenger.");
         }
 
         protected override void OnTetheredNetworkInterfaceFound()
         {
-            _logger.LogInformation($"Find tethered network interface. Try to restart running the tethered messenger.");
+            _logger.LogInformation("Find tethered network interface. Try to restart running the tethered messenger.");
         }
 
         private void HandleHeartbeatTO(HeartbeatTO heartbeatTO)

@@ -57,7 +57,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
             catch (Exception e)
             {
                 // Failures are logged and swallowed, so callers never see publish errors.
-                _logger.LogError($"Failed to publish {{Message}} to instrument. ", e.Message);
+                _logger.LogError("Failed to publish {Message} to instrument. ", e.Message);
             }
         }
 
@@ -82,14 +82,14 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
             }
             catch (Exception e)
             {
-                _logger.LogError($"The NetMQ connection between computer and instrument is NOT established. Error: {{Message}}", GetExceptionalMessage(e));
+                _logger.LogError("The NetMQ connection between computer and instrument is NOT established. Error: {Message}", GetExceptionalMessage(e));
                 StartToRetry();
             }
         }
 
         public void Close()
         {
-            _logger.LogDebug($"Explicitly close tethered messenger and dispose all unmanaged network resources underlying.");
+            _logger.LogDebug("Explicitly close tethered messenger and dispose all unmanaged network resources underlying.");
             StopTimer();
             if (_messengerNetMQ != null)
             {
@@ -100,7 +100,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
                 }
                 catch (Exception e)
                 {
-                    _logger.LogError($"Error occured when closing messenger. Error: {{Message}}", GetExceptionalMessage(e));
+                    _logger.LogError("Error occured when closing messenger. Error: {Message}", GetExceptionalMessage(e));
                 }
             }
         }
@@ -137,7 +137,7 @@ namespace NanoDropQC.Backend.Engines.InstrumentEngine.NetMQ
             // counter is never reset.
             if (_retries < MaxRetries)
             {
-                _logger.LogDebug($"We try to establish NetMQ connection between computer and instrument again.");
+                _logger.LogDebug("We try to establish NetMQ connection between computer and instrument again.");
                 _retries++;
                 RunAsync();
             }
